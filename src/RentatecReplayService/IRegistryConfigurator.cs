@@ -1,0 +1,6 @@
+namespace RentatecReplayService.Interfaces;
+
+public interface IRegistryConfigurator
+{
+    void SetValue(string keyName, string valueName, int value);
+}
