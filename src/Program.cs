@@ -77,7 +77,7 @@ public class App
         catch (Exception e)
         {
             EventViewerLogger.LogErrorToEv($"Cannot find user {userName}", new Exception(e.Message));
-            return;
+            throw;
         }
 
         WriteInfo("");

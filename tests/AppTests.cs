@@ -79,15 +79,15 @@ public class AppTests
     }
 
     [Theory]
-    [InlineData("N\n", "")]
-    [InlineData("Y\nNoSuchUser\n", "Cannot find user NoSuchUser")]
-    public void NoValueIsWrittenWithoutYesAndKnownUser(string input, string expectedOutput)
+    [InlineData("N\n", "", 0)]
+    [InlineData("Y\nNoSuchUser\n", "Cannot find user NoSuchUser", 1)]
+    public void NoValueIsWrittenWithoutYesAndKnownUser(string input, string expectedOutput, int expectedExitCode)
     {
         var registry = NewFolder();
 
         var (exitCode, output) = Run(NewFolder(), input, registry);
 
-        Assert.Equal(0, exitCode);
+        Assert.Equal(expectedExitCode, exitCode);
         Assert.Contains(expectedOutput, output);
         Assert.Empty(Directory.GetFiles(registry, "values.xml", SearchOption.AllDirectories));
     }
