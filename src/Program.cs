@@ -1,5 +1,6 @@
 using System;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using RentatecReplay.Common;
 using RentatecReplay.Domain.Services.Application;
 using RentatecReplayService.Interfaces;
@@ -94,9 +95,9 @@ public class App
         Logger.OnError = (_, _) => { };
         Logger.OnInformation = _ => { };
 
-        var regexDebug = new System.Text.RegularExpressions.Regex("^\\[Debug\\] ");
-        var regexError = new System.Text.RegularExpressions.Regex("^\\[Error\\] ");
-        var regexPrefix = new System.Text.RegularExpressions.Regex("^\\[(Info|Debug|Error)\\] ");
+        var regexDebug = new Regex("^\\[Debug\\] ");
+        var regexError = new Regex("^\\[Error\\] ");
+        var regexPrefix = new Regex("^\\[(Info|Debug|Error)\\] ");
 
         // A leading [Debug] tag prints dark gray and [Error] prints red. The tag is stripped
         // before printing, so "[Error] x" shows as "x".
