@@ -70,10 +70,10 @@ public class App
         string userSid = null;
         try
         {
-            if (new NTAccount(userName).Translate(typeof(SecurityIdentifier)) is not SecurityIdentifier usSid)
+            if (new NTAccount(userName).Translate(typeof(SecurityIdentifier)) is not SecurityIdentifier sid)
                 throw new ArgumentException();
 
-            userSid = usSid.Value;
+            userSid = sid.Value;
         }
         catch (Exception e)
         {
